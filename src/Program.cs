@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using Epic.ESignature.Interfaces;
 using log4net;
 using log4net.Config;
-using Topaz;
 
 namespace TopazHD
 {

@@ -1,7 +1,6 @@
 using Epic.ESignature.Interfaces;
 using log4net;
 using log4net.Config;
-using Topaz;
 
 namespace TopazHD
 {
