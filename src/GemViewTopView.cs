@@ -71,8 +71,8 @@ namespace TopazTabletCapture
             Text = "GemView";
             BackColor = Color.White;
             StartPosition = FormStartPosition.Manual;
-            // Off the desktop, as a minimized window stands, until it is placed on the tablet's display.
-            Location = new Point(-32000, -32000);
+            // Set before the handle is created: Mono re-creates it for this, and shows a minimized window when it does.
+            ShowInTaskbar = false;
 
             _backButton = AddButton(ButtonID.BackOut, "Back");
             AddButton(ButtonID.Cancel, "Cancel");
@@ -129,9 +129,27 @@ namespace TopazTabletCapture
             return $"{nameof(GemViewTopView)}: {Assembly.GetExecutingAssembly().GetName().Version}";
         }
 
+        /// <summary>
+        /// Places the window on the tablet's display and shows it there.
+        /// </summary>
         public void HyperDrive_SetDesktopBounds(Rectangle bounds)
         {
             DesktopBounds = bounds;
+            Show();
+        }
+
+        /// <summary>
+        /// Runs on the window's own thread; a minimized window stays hidden, since with no window manager
+        /// (as under Xvfb) nothing iconifies it.
+        /// </summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            if (InvokeRequired)
+            {
+                Invoke(new Action(() => SetVisibleCore(value)));
+                return;
+            }
+            base.SetVisibleCore(value && WindowState != FormWindowState.Minimized);
         }
 
         /// <summary>
