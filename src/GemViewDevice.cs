@@ -411,13 +411,13 @@ namespace TopazHD
 
             if (isEventCandidate)
             {
+                var args = new StatusChangedEventArgs(_connectionState, _exception);
                 Task.Run(() => {
                     if (StatusChangedHandler != null)
                     {
                         lock (_eventRaise)
                         {
                             var start = Environment.TickCount;
-                            var args = new StatusChangedEventArgs(_connectionState, _exception);
 
                             log.Info("Event StatusChanged sending now.");
                             StatusChangedHandler?.Invoke(this, args);
