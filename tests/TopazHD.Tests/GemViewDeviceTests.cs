@@ -107,6 +107,19 @@ namespace TopazHD.Tests
             });
         }
 
+        /// <summary>
+        /// The strokes drawn by the tests, (10,10) (150,60) (290,10) in the 300x75 box, scaled to the image.
+        /// </summary>
+        private static void AssertStrokes(string base64Png, Size size)
+        {
+            using (var image = new Bitmap(new MemoryStream(Convert.FromBase64String(base64Png))))
+            {
+                Assert.Equal(size, image.Size);
+                Assert.Equal(Color.White.ToArgb(), image.GetPixel(size.Width / 2, size.Height * 2 / 15).ToArgb());
+                Assert.NotEqual(Color.White.ToArgb(), image.GetPixel(size.Width / 2, size.Height * 4 / 5).ToArgb());
+            }
+        }
+
         private bool DoAction(string name, params string[] arguments)
         {
             return _device.DoAction(new DoAction(name, arguments.Length > 0 ? arguments.ToList() : null), out var _);
@@ -202,12 +215,7 @@ namespace TopazHD.Tests
             Draw(new Point(10, 10), new Point(150, 60), new Point(290, 10));
             WaitFor("Signature");
             Assert.NotEmpty(_signature.AuthenticationData);
-            using (var image = new Bitmap(new MemoryStream(Convert.FromBase64String(_signature.Image))))
-            {
-                Assert.Equal(new Size(600, 150), image.Size);
-                Assert.Equal(Color.White.ToArgb(), image.GetPixel(300, 20).ToArgb());
-                Assert.NotEqual(Color.White.ToArgb(), image.GetPixel(300, 120).ToArgb());
-            }
+            AssertStrokes(_signature.Image, new Size(600, 150));
             Assert.True(OnGui(() => Child<Button>("_okButton").Enabled));
         }
 
@@ -280,6 +288,9 @@ namespace TopazHD.Tests
             WaitFor("Signature");
             data.AuthenticationData = _signature.AuthenticationData;
             Assert.Equal(_signature.Image, _device.ReconstructImage(data, out var _));
+            data.Width = 1200;
+            data.Height = 300;
+            AssertStrokes(_device.ReconstructImage(data, out var _), new Size(1200, 300));
         }
 
         [Fact]
