@@ -190,11 +190,8 @@ namespace TopazTabletCapture
         /// </summary>
         public void UpdateHost(int handle)
         {
-            OnGuiThread(() =>
-            {
-                Control host = Control.FromHandle(new IntPtr(handle));
-                ShowScreenArea(host == null ? Rectangle.Empty : host.RectangleToScreen(host.ClientRectangle));
-            });
+            Control host = Control.FromHandle(new IntPtr(handle));
+            ShowScreenArea(host == null ? Rectangle.Empty : host.RectangleToScreen(host.ClientRectangle));
         }
 
         public void HyperDrive_UpdateLayout(int handle, bool idle)
