@@ -1,8 +1,4 @@
-using System;
-using System.Security.Cryptography;
 using Epic.ESignature.Interfaces;
-using log4net;
-using log4net.Config;
 
 namespace TopazHD
 {
