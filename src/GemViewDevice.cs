@@ -66,10 +66,10 @@ namespace TopazHD
             get
             {
                 bool bEnabld = false;
-                AsyncExecuteInGUIThread(new Action(() =>
+                AsyncExecuteInGUIThread(() =>
                 {
                     bEnabld = _GVForm.InkEnabled;
-                }));
+                });
                 return bEnabld;
             }
         }
@@ -90,13 +90,13 @@ namespace TopazHD
                     waitHandle = new AutoResetEvent(false);
 
                     log.Debug($"Going to dispose '{_GVForm.GetType().ToString()}'");
-                    AsyncExecuteInGUIThread(new Action(() =>
+                    AsyncExecuteInGUIThread(() =>
                     {
                         _GVForm.InkEnabled = false;
                         _GVForm.Close();
                         _GVForm.Dispose();
                         waitHandle.Set();
-                    }));
+                    });
                     waitHandle.WaitOne();
                     log.Debug($"The '{_GVForm.GetType().ToString()}' disposed");
                 }
@@ -175,21 +175,21 @@ namespace TopazHD
             {
                 case ButtonID.VerifySubmit:
                     {
-                        AsyncExecuteInGUIThread(new Action(() =>
+                        AsyncExecuteInGUIThread(() =>
                         {
                             _GVForm.InkEnabled = false;
                             _GVForm.HyperDrive_UpdateButton(false);
-                        }));
+                        });
                         RaiseUserAction(UserAction.Ok);
                     }
                     break;
                 case ButtonID.Clear:
                     {
-                        AsyncExecuteInGUIThread(new Action(() =>
+                        AsyncExecuteInGUIThread(() =>
                         {
                             _GVForm.InkClear();
                             _GVForm.HyperDrive_UpdateButton(false);
-                        }));
+                        });
                         RaiseUserAction(UserAction.Clear);
                         _nPoints = 0;
                     }
@@ -288,8 +288,8 @@ namespace TopazHD
                     _GVForm = new GemViewTopView(true);
 
                     log.Info("Setting GemViewTopView event handlers");
-                    _GVForm.ButtonClickedEvent += new ButtonClickedHandler(FormButtonClickedHandler);
-                    _GVForm.Packet += new PacketHandler(HandlePoint);
+                    _GVForm.ButtonClickedEvent += FormButtonClickedHandler;
+                    _GVForm.Packet += HandlePoint;
 
                     log.Info("Mininizing GemViewTopView");
                     _GVForm.WindowState = FormWindowState.Minimized;
@@ -377,10 +377,10 @@ namespace TopazHD
             log.Info("->");
             if (null != _GVForm)
             {
-                AsyncExecuteInGUIThread(new Action(() =>
+                AsyncExecuteInGUIThread(() =>
                 {
                     _GVForm.Hide();
-                }));
+                });
             }
 
             Dispose();
@@ -502,7 +502,7 @@ namespace TopazHD
                         RaiseDoActionEvent(DoAtionEventNames.WINDOWHANDLE);
                         log.Debug("Going to initialize the full-size window and show it onto GemView display.");
 
-                        if (AsyncExecuteInGUIThread(new Action(() =>
+                        if (AsyncExecuteInGUIThread(() =>
                         {
                             _GVForm.Show();
                             _GVForm.WindowState = FormWindowState.Normal;
@@ -517,7 +517,7 @@ namespace TopazHD
                             _GVForm.MinimumSize = _gvDisplay.Bounds.Size;
                             _GVForm.MaximumSize = _gvDisplay.Bounds.Size;
                             _GVForm.TopMost = true;
-                        })).Wait(10000))
+                        }).Wait(10000))
                         {
                             if (null == _exception)
                             {
@@ -577,10 +577,10 @@ namespace TopazHD
                         {
                             if (null != _GVForm)
                             {
-                                if (AsyncExecuteInGUIThread(new Action(() =>
+                                if (AsyncExecuteInGUIThread(() =>
                                 {
                                     _GVForm.Hide();
-                                })).Wait(10000))
+                                }).Wait(10000))
                                 {
                                     UpdateStateException(ConnectionState.DISCONNECTED, null, true);
                                     return;
@@ -614,7 +614,7 @@ namespace TopazHD
             {
                 _fieldInfo = signatureFieldInfo;
 
-                AsyncExecuteInGUIThread(new Action(() =>
+                AsyncExecuteInGUIThread(() =>
                 {
                     if (!_GVForm.Visible)
                     {
@@ -631,7 +631,7 @@ namespace TopazHD
                         _GVForm.InkEnabled = true;
                         _GVForm.HyperDrive_UpdateButton(false);
                     }
-                }));
+                });
                 deviceStatus = new DeviceStatus(_connectionState, _exception);
                 retval = prev == deviceStatus;
                 _nPoints = 0;
@@ -650,10 +650,10 @@ namespace TopazHD
             _fieldInfo = null;
             if (null != _GVForm)
             {
-                AsyncExecuteInGUIThread(new Action(() =>
+                AsyncExecuteInGUIThread(() =>
                 {
                     _GVForm.InkEnabled = false;
-                }));
+                });
             }
 
             if ((null == _GVForm) || (ConnectionState.CONNECTED != prev.ConnectionState) ||
