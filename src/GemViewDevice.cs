@@ -27,7 +27,7 @@ namespace TopazHD
         private int _hostViewHandle = 0;
         private int _nPoints = 0;
 
-        private SignatureFieldInfo? _fieldInfo = new SignatureFieldInfo(false, false, 0x4a, 0x15e, "");
+        private SignatureFieldInfo? _fieldInfo = new SignatureFieldInfo(false, false, 74, 350, "");
 
         private bool _disposed;
         private readonly object _disposeLock = new object();
@@ -82,14 +82,14 @@ namespace TopazHD
             {
                 if (null == _GVForm)
                 {
-                    log.Debug($"No '{typeof(GemViewTopView).ToString()}' existed");
+                    log.Debug($"No '{typeof(GemViewTopView)}' existed");
                     return;
                 }
                 try
                 {
                     waitHandle = new AutoResetEvent(false);
 
-                    log.Debug($"Going to dispose '{_GVForm.GetType().ToString()}'");
+                    log.Debug($"Going to dispose '{_GVForm.GetType()}'");
                     AsyncExecuteInGUIThread(() =>
                     {
                         _GVForm.InkEnabled = false;
@@ -98,7 +98,7 @@ namespace TopazHD
                         waitHandle.Set();
                     });
                     waitHandle.WaitOne();
-                    log.Debug($"The '{_GVForm.GetType().ToString()}' disposed");
+                    log.Debug($"The '{_GVForm.GetType()}' disposed");
                 }
                 finally
                 {
@@ -231,8 +231,8 @@ namespace TopazHD
 
             if (-1 == X && -1 == Y && -1 == P)
             {
-                sigString = _GVForm.GetSigData(SigToolESIDeviceGV.SigDataTypeEnum.SIGSTRING, 0, 0);
-                sigImage = _GVForm.GetSigData(SigToolESIDeviceGV.SigDataTypeEnum.SIGIMAGE, _fieldInfo.Value.Width, _fieldInfo.Value.Height);
+                sigString = _GVForm.GetSigData(SigDataTypeEnum.SIGSTRING, 0, 0);
+                sigImage = _GVForm.GetSigData(SigDataTypeEnum.SIGIMAGE, _fieldInfo.Value.Width, _fieldInfo.Value.Height);
 
                 _GVForm.HyperDrive_UpdateButton(_nPoints > 0);
 
@@ -291,7 +291,7 @@ namespace TopazHD
                     _GVForm.ButtonClickedEvent += FormButtonClickedHandler;
                     _GVForm.Packet += HandlePoint;
 
-                    log.Info("Mininizing GemViewTopView");
+                    log.Info("Minimizing GemViewTopView");
                     _GVForm.WindowState = FormWindowState.Minimized;
                     _GVForm.ShowInTaskbar = false;
                     hWait.Set();
@@ -333,21 +333,18 @@ namespace TopazHD
         {
             get
             {
-                System.Reflection.Assembly assm;
-                System.Reflection.AssemblyName assmName;
-                object[] attributes;
+                Assembly assm;
+                AssemblyName assmName;
                 DeviceInfo di;
 
-                assm = System.Reflection.Assembly.GetExecutingAssembly();
+                assm = Assembly.GetExecutingAssembly();
                 assmName = assm.GetName();
-                attributes = assm.GetCustomAttributes(typeof(System.Reflection.AssemblyProductAttribute), false);
-                attributes = assm.GetCustomAttributes(typeof(System.Reflection.AssemblyTitleAttribute), false);
 
                 di = new DeviceInfo
                 {
                     Name = GetType().Name,
                     DisplayName = PRODUCT_DISPLAY_NAME,
-                    VersionInfo = string.Format($"{assmName.Name}: {assmName.Version.ToString()}")
+                    VersionInfo = $"{assmName.Name}: {assmName.Version}"
                 };
                 if ((null != _gvDevice) && _gvDevice.Present)
                 {
@@ -355,7 +352,7 @@ namespace TopazHD
                 }
                 if (null != _GVForm)
                 {
-                    di.VersionInfo += string.Format($"; {_GVForm.HyperDrive_GetVersionInfo()}");
+                    di.VersionInfo += $"; {_GVForm.HyperDrive_GetVersionInfo()}";
                 }
                 log.Info($"->/<-{di.Output()}");
                 return di;
@@ -600,7 +597,7 @@ namespace TopazHD
 
         public bool Activate(SignatureFieldInfo signatureFieldInfo, out DeviceStatus deviceStatus)
         {
-            log.Info($"-> FieldInfo: " + signatureFieldInfo.Output());
+            log.Info("-> FieldInfo: " + signatureFieldInfo.Output());
             bool retval = false;
             DeviceStatus prev = new DeviceStatus(_connectionState, _exception);
 
@@ -675,7 +672,7 @@ namespace TopazHD
 
         public bool DoAction(DoAction action, out DeviceStatus deviceStatus)
         {
-            log.Debug($"-> DoAction: " + action.Output());
+            log.Debug("-> DoAction: " + action.Output());
             bool retval = false;
             try
             {
