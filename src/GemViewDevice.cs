@@ -61,16 +61,16 @@ namespace TopazHD
             }
         }
 
-        private bool IsSignaureCaptureEnable
+        private bool IsSignatureCaptureEnabled
         {
             get
             {
-                bool bEnabld = false;
+                bool bEnabled = false;
                 AsyncExecuteInGUIThread(() =>
                 {
-                    bEnabld = _GVForm.InkEnabled;
+                    bEnabled = _GVForm.InkEnabled;
                 });
-                return bEnabld;
+                return bEnabled;
             }
         }
 
@@ -211,12 +211,12 @@ namespace TopazHD
                     break;
                 case ButtonID.ScrollUp:
                     {
-                        RaiseDoActionEvent(DoAtionEventNames.SCROLLUP);
+                        RaiseDoActionEvent(DoActionEventNames.SCROLLUP);
                     }
                     break;
                 case ButtonID.ScrollDown:
                     {
-                        RaiseDoActionEvent(DoAtionEventNames.SCROLLDOWN);
+                        RaiseDoActionEvent(DoActionEventNames.SCROLLDOWN);
                     }
                     break;
                 default:
@@ -435,7 +435,7 @@ namespace TopazHD
             log.Info("<-");
         }
 
-        private void RaiseDoActionEvent(DoAtionEventNames actionName)
+        private void RaiseDoActionEvent(DoActionEventNames actionName)
         {
             if (DoActionHandler == null)
             {
@@ -445,9 +445,9 @@ namespace TopazHD
 
             switch (actionName)
             {
-                case DoAtionEventNames.WINDOWHANDLE:
+                case DoActionEventNames.WINDOWHANDLE:
                     {
-                        var args = new DoActionEventArgs(new DoAction(DoAtionEventNames.WINDOWHANDLE.ToString(), new List<string>()));
+                        var args = new DoActionEventArgs(new DoAction(DoActionEventNames.WINDOWHANDLE.ToString(), new List<string>()));
                         log.Info($"Event '{args.Action.ActionName}' sending now.");
                         DoActionHandler?.Invoke(this, args);
                         if (args.ReturnValue && !string.IsNullOrEmpty(args.ActionResponse))
@@ -461,8 +461,8 @@ namespace TopazHD
                         }
                         break;
                     }
-                case DoAtionEventNames.SCROLLUP:
-                case DoAtionEventNames.SCROLLDOWN:
+                case DoActionEventNames.SCROLLUP:
+                case DoActionEventNames.SCROLLDOWN:
                     {
                         var args = new DoActionEventArgs(new DoAction(actionName.ToString(), new List<string>()));
                         log.Info($"Event '{args.Action.ActionName}' sending now.");
@@ -496,7 +496,7 @@ namespace TopazHD
 
                     if (_gvDevice.Present)
                     {
-                        RaiseDoActionEvent(DoAtionEventNames.WINDOWHANDLE);
+                        RaiseDoActionEvent(DoActionEventNames.WINDOWHANDLE);
                         log.Debug("Going to initialize the full-size window and show it onto GemView display.");
 
                         if (AsyncExecuteInGUIThread(() =>
@@ -619,7 +619,7 @@ namespace TopazHD
                     }
                     if (_fieldInfo.HasValue)
                     {
-                        _GVForm.HyperDrive_SetUpSignatureFiledInfo(_fieldInfo.Value.PreviousEnabled,
+                        _GVForm.HyperDrive_SetUpSignatureFieldInfo(_fieldInfo.Value.PreviousEnabled,
                                                                         _fieldInfo.Value.NextEnabled,
                                                                         _fieldInfo.Value.Width / 2,
                                                                         _fieldInfo.Value.Height / 2);
@@ -776,7 +776,7 @@ namespace TopazHD
                 }
                 if (bGemViewDisplayReady)
                 {
-                    _GVForm.HyperDrive_SetUpSignatureFiledInfo(false,
+                    _GVForm.HyperDrive_SetUpSignatureFieldInfo(false,
                                                             false,
                                                             reconstructionData.Width / 2,
                                                             reconstructionData.Height / 2);

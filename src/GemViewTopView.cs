@@ -171,7 +171,7 @@ namespace TopazTabletCapture
             }
         }
 
-        public void HyperDrive_SetUpSignatureFiledInfo(bool previousEnabled, bool nextEnabled, int width, int height)
+        public void HyperDrive_SetUpSignatureFieldInfo(bool previousEnabled, bool nextEnabled, int width, int height)
         {
             _backButton.Enabled = previousEnabled;
             _okButton.Text = nextEnabled ? "Next" : "OK";

@@ -3,7 +3,7 @@ using System.ComponentModel;
 namespace TopazHD
 {
   [Description("Action")]
-  public enum DoAtionEventNames
+  public enum DoActionEventNames
   {
     /// <summary>
     /// Checks the host whether it supports passing its document window handle via DoAction method.
